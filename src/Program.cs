@@ -12,7 +12,7 @@ namespace xfrxnet
     {
         private static X509Certificate2 GetCertificate(string subject)
         {
-            X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+            using X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
             // OpenExistingOnly throws if the store is missing, which ends up in Main's catch as a
             // generic error.
             store.Open(OpenFlags.OpenExistingOnly);
@@ -33,7 +33,7 @@ namespace xfrxnet
         }
         private static X509Certificate2 GetCertificateByHash(string hash)
         {
-            X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+            using X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
             store.Open(OpenFlags.OpenExistingOnly);
 
             var certs = store.Certificates;
