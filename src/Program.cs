@@ -53,7 +53,7 @@ namespace xfrxnet
             string output = null;
             // Output path is args[3]; it must be captured before any validation so every error
             // path below can also write its message to that file.
-            bool ooutput = args.Length >= 4 && string.IsNullOrEmpty(output = args[3]) == false;
+            bool hasOutput = args.Length >= 4 && string.IsNullOrEmpty(output = args[3]) == false;
             bool bok = true;
             string err=null;
             try
@@ -65,7 +65,7 @@ namespace xfrxnet
                 {
                     err = ("##ERROR: expecting 4 parameters");
                     Console.Out.WriteLine(err);
-                    if (ooutput)
+                    if (hasOutput)
                     {
                         File.WriteAllText(output, err);
                     }
@@ -79,7 +79,7 @@ namespace xfrxnet
                 {
                     err = ("##ERROR: unknown certificate source %TYPE%".Replace("%TYPE%", source));
                     Console.Out.WriteLine(err);
-                    if (ooutput)
+                    if (hasOutput)
                     {
                         File.WriteAllText(output, err);
                     }
@@ -89,7 +89,7 @@ namespace xfrxnet
                 {
                     err = ("##ERROR: unknown digest algorithm %DA%".Replace("%DA%", da));
                     Console.Out.WriteLine(err);
-                    if (ooutput)
+                    if (hasOutput)
                     {
                         File.WriteAllText(output, err);
                     }
@@ -119,7 +119,7 @@ namespace xfrxnet
                         {
                             err = ("##ERROR: Cannot find certificate %HASH%.".Replace("%HASH%", args[1]));
                             Console.Out.WriteLine(err);
-                            if (ooutput)
+                            if (hasOutput)
                             {
                                 File.WriteAllText(output, err);
                             }
@@ -151,7 +151,7 @@ namespace xfrxnet
                 // other exception is reported with its own message.
                 err = (Marshal.GetHRForException(ex) == -2147024810)?("##ERROR: Pasword is invalid"):("##ERROR:" + ex.Message);
                 Console.Out.WriteLine(err);
-                if (ooutput)
+                if (hasOutput)
                 {
                     File.WriteAllText(output, err);
                 }
