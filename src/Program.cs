@@ -17,11 +17,8 @@ namespace xfrxnet
             // generic error.
             store.Open(OpenFlags.OpenExistingOnly);
 
-            var certs = store.Certificates;
-            var enumerator = certs.GetEnumerator();
-            while (enumerator.MoveNext())
+            foreach (X509Certificate2 cert in store.Certificates)
             {
-                X509Certificate2 cert = enumerator.Current;
                 // Exact, case-sensitive match on the full distinguished name string, e.g.
                 // "CN=Name, O=Org"; the first match in store order wins.
                 if (cert.Subject.Equals(subject))
@@ -36,11 +33,8 @@ namespace xfrxnet
             using X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
             store.Open(OpenFlags.OpenExistingOnly);
 
-            var certs = store.Certificates;
-            var enumerator = certs.GetEnumerator();
-            while (enumerator.MoveNext())
+            foreach (X509Certificate2 cert in store.Certificates)
             {
-                X509Certificate2 cert = enumerator.Current;
                 if (cert.GetCertHashString().Equals(hash))
                 {
                     return cert;
