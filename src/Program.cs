@@ -130,7 +130,7 @@ namespace xfrxnet
                     CmsSigner cs = new CmsSigner(cert);
                     // Oid is built from the friendly name, so da must be one of the names accepted
                     // above.
-                    cs.DigestAlgorithm = new System.Security.Cryptography.Oid(da);
+                    cs.DigestAlgorithm = new Oid(da);
                     // Only the signer's certificate is embedded, not its chain.
                     cs.IncludeOption = X509IncludeOption.EndCertOnly;
                     msg.ComputeSignature(cs);
